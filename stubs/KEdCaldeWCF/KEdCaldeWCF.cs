@@ -21,8 +21,10 @@ namespace KEdCaldeWCF
     public class KEdCaldeWCF : IKEdCaldeWCF
     {
         private static SqliteConnection db;
+        private static TimeSpan inactividad;
         private object usuario;
         private object empresa;
+        private Timer sesion;
 
         public static void Main(string[] args)
         {
@@ -30,8 +32,9 @@ namespace KEdCaldeWCF
             db.Open();
             Query(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datos.sql")));
 
+            inactividad = TimeSpan.FromSeconds(args.Length > 1 ? int.Parse(args[1]) : 600);
             var binding = new NetTcpBinding(SecurityMode.None);
-            binding.ReceiveTimeout = TimeSpan.FromSeconds(args.Length > 1 ? int.Parse(args[1]) : 600);
+            binding.ReceiveTimeout = inactividad;
             var host = new ServiceHost(typeof(KEdCaldeWCF));
             var endpoint = host.AddServiceEndpoint(typeof(IKEdCaldeWCF), binding, "net.tcp://localhost:" + args[0] + "/KEdCaldeWCF");
             foreach (var operation in endpoint.Contract.Operations)
@@ -39,7 +42,7 @@ namespace KEdCaldeWCF
                 operation.Behaviors.Remove<DataContractSerializerOperationBehavior>();
                 operation.Behaviors.Add(new ObjectArrayKnown(operation));
             }
-            host.Description.Behaviors.Add(new FaultReplies());
+            host.Description.Behaviors.Add(new MonoFixes());
             host.Open();
             Console.WriteLine("KEdCaldeWCF listening on " + endpoint.Address);
             Thread.Sleep(Timeout.Infinite);
@@ -70,6 +73,14 @@ namespace KEdCaldeWCF
                     return rows.ToArray();
                 }
             }
+        }
+
+        // Each request restarts the session's idle timer; a session idle for longer is dropped.
+        internal void Activa(IContextChannel channel)
+        {
+            if (sesion == null)
+                sesion = new Timer(_ => channel.Abort());
+            sesion.Change(inactividad, Timeout.InfiniteTimeSpan);
         }
 
         private static object[] Query(string sql, params object[] args)
@@ -211,8 +222,17 @@ namespace KEdCaldeWCF
 
     // Mono's fault replies over net.tcp carry no RelatesTo header, so the client would never match them:
     // each fault is made here from the exception's message and related to the incoming message.
-    class FaultReplies : IServiceBehavior, IErrorHandler
+    // Mono's channel listener does not pass the binding's ReceiveTimeout on, so idle sessions are dropped here.
+    class MonoFixes : IServiceBehavior, IErrorHandler, IDispatchMessageInspector
     {
+        public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+        {
+            ((KEdCaldeWCF)instanceContext.GetServiceInstance(request)).Activa(OperationContext.Current.Channel);
+            return null;
+        }
+
+        public void BeforeSendReply(ref Message reply, object correlationState) { }
+
         public bool HandleError(Exception error)
         {
             return true;
@@ -220,14 +240,18 @@ namespace KEdCaldeWCF
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
-            fault = Message.CreateMessage(version, new FaultException(error.Message).CreateMessageFault(), null);
+            fault = Message.CreateMessage(version, MessageFault.CreateFault(new FaultCode("Receiver"), error.Message), null);
             fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;
         }
 
         public void ApplyDispatchBehavior(ServiceDescription description, ServiceHostBase host)
         {
             foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers)
+            {
                 dispatcher.ErrorHandlers.Add(this);
+                foreach (var endpoint in dispatcher.Endpoints)
+                    endpoint.DispatchRuntime.MessageInspectors.Add(this);
+            }
         }
 
         public void AddBindingParameters(ServiceDescription description, ServiceHostBase host, Collection<ServiceEndpoint> endpoints, BindingParameterCollection parameters) { }
