@@ -56,7 +56,7 @@ namespace KEdCaldeWCF
             {
                 using (var cmd = new SqliteCommand(sql, db))
                 {
-                    foreach (var arg in (args ?? new object[0]).Take(sql.Count(c => c == '?')))
+                    foreach (var arg in args.Take(sql.Count(c => c == '?')))
                         cmd.Parameters.Add(new SqliteParameter { Value = arg });
                     var rows = new List<object>();
                     using (var reader = cmd.ExecuteReader())
@@ -75,18 +75,18 @@ namespace KEdCaldeWCF
             }
         }
 
+        private static object[] Query(string sql, params object[] args)
+        {
+            int changed;
+            return Query(sql, args, out changed);
+        }
+
         // Each request restarts the session's idle timer; a session idle for longer is dropped.
         internal void Activa(IContextChannel channel)
         {
             if (sesion == null)
                 sesion = new Timer(_ => channel.Abort());
             sesion.Change(inactividad, Timeout.InfiniteTimeSpan);
-        }
-
-        private static object[] Query(string sql, params object[] args)
-        {
-            int changed;
-            return Query(sql, args, out changed);
         }
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)

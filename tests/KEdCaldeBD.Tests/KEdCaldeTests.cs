@@ -62,7 +62,7 @@ namespace KEdCaldeBD.Tests
 
         private static object[] Filas(KEdCalde kedCalde, params object[] sql)
         {
-            Assert.Equal(0, kedCalde.EjecutarSQL(sql, out object filas, out string error));
+            Assert.Equal(0, kedCalde.EjecutarSQL(sql, out object filas, out _));
             return (object[])filas;
         }
 
