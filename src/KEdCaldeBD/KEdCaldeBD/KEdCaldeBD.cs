@@ -13,7 +13,7 @@ namespace KEdCaldeBD
     public interface IKEdCalde
     {
 
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
 
@@ -38,8 +38,8 @@ namespace KEdCaldeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_Servidor;
+        private string g_Puerto;
         
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
@@ -308,7 +308,7 @@ namespace KEdCaldeBD
         private void InicializaServer()
         {
             
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_Servidor, g_Puerto);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1) throw new COMException(g_Txterror);
         
         }
@@ -624,11 +624,11 @@ namespace KEdCaldeBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new KactusDiscovery.ServiceWrapper<IKEdCaldeWCF>(valueA, valueB).Channel;
+            g_Servidor = pStServidor;
+            g_Puerto = pStPuerto;
+            com = new KactusDiscovery.ServiceWrapper<IKEdCaldeWCF>(pStServidor, pStPuerto).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

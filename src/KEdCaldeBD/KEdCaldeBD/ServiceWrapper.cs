@@ -6,11 +6,10 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        // valueA: the application server's host name; valueB: its port.
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             string name = typeof(T).Name.Substring(1);
-            var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + name));
+            var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + host + ":" + port + "/" + name));
             Channel = factory.CreateChannel();
         }
     }
