@@ -3,7 +3,6 @@ using KEdCaldeBD.ServiceReference;
 
 namespace KEdCaldeBD
 {
-    using System;
     using System.ServiceModel;
     using System.Runtime.InteropServices;
     using Midas;
@@ -337,7 +336,7 @@ namespace KEdCaldeBD
             catch(CommunicationException ex) 
             {
 
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = ex.Message;
                 return 0;
 
@@ -346,8 +345,8 @@ namespace KEdCaldeBD
             catch (TimeoutException ex)
             {
                 
-                p_data_out = (object)0;
-                p_txtError = ex.Message;;
+                p_data_out = 0;
+                p_txtError = ex.Message;
                 return 0;
                 
             }
@@ -408,9 +407,7 @@ namespace KEdCaldeBD
         {
             try
             {
-                DateTime FechaServidor = (DateTime)com.BuscarFechaServidor();
-
-                return FechaServidor;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -470,9 +467,8 @@ namespace KEdCaldeBD
             try
             {
 
-                object[] pArrPrograma1 = (object[])pArrPrograma;
                 object[] pDataOUT2;             
-                com.BuscarPathProgramaArreglo(pArrPrograma1, pStParams, pStTipUsua, pStCodUsua, out pDataOUT2);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT2);
 
                 pDataOUT = pDataOUT2;
 
@@ -507,10 +503,7 @@ namespace KEdCaldeBD
             try
             {
 
-                object[] pDataIN2 = (object[])pDataIN;
-                int Retorno= com.GenerarRMT(pDataIN2);
-
-                return Retorno;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -543,8 +536,7 @@ namespace KEdCaldeBD
             try
             {
 
-                object[] pDataIN2 = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN2);
+                com.AsignaEmpresa((object[])pDataIN);
 
             }
             catch (FaultException ex)
@@ -578,9 +570,8 @@ namespace KEdCaldeBD
             try
             {
 
-                object[] pDataIN2 = (object[])pDataIN;
                 object[] pDataOUT2;
-                int Retorno= com.EjecutarSQL(pDataIN2, out pDataOUT2,out  pStError);
+                int Retorno= com.EjecutarSQL((object[])pDataIN, out pDataOUT2,out  pStError);
 
                 pDataOUT = pDataOUT2;
 
@@ -596,9 +587,8 @@ namespace KEdCaldeBD
             {
 
                 InicializaServer();
-                object[] pDataIN2 = (object[])pDataIN;
                 object[] pDataOUT3;
-                int Retorno =com.EjecutarSQL(pDataIN2, out pDataOUT3,out  pStError);
+                int Retorno =com.EjecutarSQL((object[])pDataIN, out pDataOUT3,out  pStError);
 
                 pDataOUT = pDataOUT3;
 
@@ -609,9 +599,8 @@ namespace KEdCaldeBD
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] pDataIN2 = (object[])pDataIN;
                 object[] pDataOUT3;
-                int Retorno= com.EjecutarSQL(pDataIN2, out pDataOUT3,out  pStError);
+                int Retorno= com.EjecutarSQL((object[])pDataIN, out pDataOUT3,out  pStError);
 
                 pDataOUT = pDataOUT3;
 
